@@ -32,6 +32,7 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin
 
         public void Dispose()
         {
+            subscriptions.Dispose();
         }
     }
 }

@@ -7,22 +7,15 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Xml.Linq;
 using Resto.Front.Api;
-using Resto.Front.Api.Data.Common;
-using Resto.Front.Api.Data.Emoney;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Organization;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Data.Print;
 using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Exceptions;
-using Resto.Front.Api.Extensions;
 using Resto.Front.Api.UI;
 using Newtonsoft.Json;
 using System.Data.SqlClient;
-using Resto.Front.Api.Data.Absences;
-using Resto.Front.Api.Terminal;
-using Resto.Front.Api.Terminal.UserInteraction.LineDisplayInteraction;
-using Resto.Front.Api.Data.View;
 using SuperSocket.ClientEngine;
 using WebSocket4Net;
 
@@ -216,6 +209,32 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin
 
             // All preconditions are checked before the request is sent, so a rejected refund never
             // reaches the terminal.
+            dynamic data = Refund(sum, rollbackData.rrn);
+            string jsonStr = JsonConvert.SerializeObject(data);
+            context.SetCustomData(jsonStr);
+
+            // The (Guid) cast requires orderId to have a value. A null orderId throws
+            // here, after the terminal has already answered the refund.
+            plugin.ChequeDataList.Remove((Guid)orderId);
+            plugin.ChequeDataList.Add((Guid)orderId, Helpers.JSONPurchaseParamsToXElement(data));
+            string chequeDataJson = JsonConvert.SerializeObject(plugin.ChequeDataList[(Guid)orderId]);
+
+            string cardNumber = (string)data.pan;
+
+            // Only the card number and the slip data are kept for a refund, not the
+            // full set of card fields stored by Pay.
+            var additionalData = new CardPaymentItemAdditionalData(cardNumber, chequeDataJson); 
+            string additionalDataJson = JsonConvert.SerializeObject(additionalData);
+
+            context.SetCustomData(additionalDataJson);
+        }
+
+        /// <summary>
+        /// Sends a ServiceRefund of sum for the transaction with this rrn and returns the params of
+        /// the terminal's answer.
+        /// </summary>
+        private dynamic Refund(decimal sum, string rrn)
+        {
             if (!plugin.asyncClient.IsConnected)
             {
                 throw new PaymentActionFailedException("Помилка повернення платежу: термінал недоступний");
@@ -229,7 +248,7 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin
                 @params = new
                 {
                     amount = sum.ToString(CultureInfo.InvariantCulture),  // Ожидаемая сумма покупки/возврата по PLN
-                    rrn = rollbackData.rrn,                               // RRN или код авторизации
+                    rrn = rrn,                                            // RRN или код авторизации
                     transactionNumber = "",                               // номер транзакции
                     returnBankData = "1"                                  // признак того, что необходимо в ответе вернуть джсон с данными банка
                 }
@@ -259,26 +278,7 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin
                     }
                     else
                     {
-                        dynamic data = plugin.asyncClient.operationalData.@params;
-                        string jsonStr = JsonConvert.SerializeObject(data);
-                        context.SetCustomData(jsonStr);
-
-                        // The (Guid) cast requires orderId to have a value. A null orderId throws
-                        // here, after the terminal has already answered the refund.
-                        plugin.ChequeDataList.Remove((Guid)orderId);
-                        plugin.ChequeDataList.Add((Guid)orderId, Helpers.JSONPurchaseParamsToXElement(data));
-                        string chequeDataJson = JsonConvert.SerializeObject(plugin.ChequeDataList[(Guid)orderId]);
-
-                        string cardNumber = (string)data.pan;
-
-                        // Only the card number and the slip data are kept for a refund, not the
-                        // full set of card fields stored by Pay.
-                        var additionalData = new CardPaymentItemAdditionalData(cardNumber, chequeDataJson); 
-                        string additionalDataJson = JsonConvert.SerializeObject(additionalData);
-
-                        context.SetCustomData(additionalDataJson);
-
-                        break;
+                        return plugin.asyncClient.operationalData.@params;
                     }
                 }
 
@@ -297,6 +297,13 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin
 
         public void ReturnPaymentWithoutOrder(decimal sum, Guid? orderId, Guid paymentTypeId, IPointOfSale pointOfSale, IUser cashier, IReceiptPrinter printer, IViewManager viewManager)
         {
+            // There is no rollback data without an order, so the cashier types the RRN.
+            if (!TryGetRRN(cashier, viewManager, out string rrn))
+            {
+                throw new PaymentActionFailedException("Помилка повернення платежу: немає RRN");
+            }
+
+            PluginContext.Log.Info("Повернення без замовлення, RRN " + rrn + ": " + JsonConvert.SerializeObject(Refund(sum, rrn)));
         }
 
         public void PaySilently(decimal sum, IOrder order, IPaymentItem paymentItem, Guid transactionId, IPointOfSale pointOfSale, IUser cashier, IReceiptPrinter printer, IPaymentDataContext context)

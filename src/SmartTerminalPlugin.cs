@@ -4,7 +4,6 @@ using System.Xml.Linq;
 using Newtonsoft.Json;
 using Resto.Front.Api;
 using Resto.Front.Api.Attributes;
-using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.Data.Payments;
@@ -21,8 +20,6 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin
     public class SmartTerminalPlugin : IFrontPlugin
     {
         public static readonly string PLUGIN_NAME =  "SmartTerminalPlugin";
-        public WsReconnectingClient socketClient;
-
         public AsyncReconnectingClient asyncClient;
 
         public JsonDriverManager jsonDriverManager;
@@ -48,6 +45,12 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin
             PluginContext.Operations.RegisterPaymentSystem(eftPos, true);
 
             asyncClient = new AsyncReconnectingClient(this);
+
+            // The client connects only once the driver has been started.
+            jsonDriverManager.StartAsync().GetAwaiter().GetResult();
+            asyncClient.Start();
+
+            subscriptions.Push(new PluginButtons(this));
         }
 
         ~SmartTerminalPlugin()
@@ -66,6 +69,8 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin
 
         public void Dispose()
         {
+            while (subscriptions.Count > 0)
+                subscriptions.Pop().Dispose();
             jsonDriverManager.StopAsync();
         }
     }

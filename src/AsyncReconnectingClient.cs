@@ -1,6 +1,7 @@
 using WebSocket4Net;
 using System;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using System.Threading;
 using Resto.Front.Api;
 
@@ -10,7 +11,7 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin
     /// Holds one WebSocket to the terminal on a fixed local address and replaces it with a fresh
     /// instance after every close or error.
     /// </summary>
-    public class WsReconnectingClient
+    public class AsyncReconnectingClient
     {
         private WebSocket _ws;
         private readonly string _url = "ws://localhost:3000/echo";
@@ -18,9 +19,18 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin
         private System.Threading.Timer _reconnectTimer;
         public bool isConnected = false;
         public int connectionAttempts = 0;
+        private readonly SmartTerminalPlugin plugin;
 
-        public WsReconnectingClient()
+        /// <summary>
+        /// The last reply that is not a ServiceMessage; the payment loops wait for it.
+        /// </summary>
+        public volatile TerminalReply operationalData;
+
+        public bool IsConnected => _ws?.State == WebSocketState.Open;
+
+        public AsyncReconnectingClient(SmartTerminalPlugin plugin)
         {
+            this.plugin = plugin;
             _ws = new WebSocket(_url);
             _ws.Opened += OnOpened;
             _ws.Closed += OnClosed;
@@ -100,6 +110,10 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin
                 {
                     this.processServiceMessage(data);
                 }
+
+                // Error replies are kept too, so a waiting payment ends with the terminal's text.
+                if ((string)data.msgType != "ServiceMessage")
+                    operationalData = JsonConvert.DeserializeObject<TerminalReply>(e.Message);
             }
             catch (JsonReaderException err)
             {
@@ -152,6 +166,11 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin
             }
         }
 
+        public void ClearOperationalData()
+        {
+            operationalData = null;
+        }
+
         public void SendObject(object message)
         {
             Send(JsonConvert.SerializeObject(message));
@@ -163,5 +182,15 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin
                 PluginContext.Operations.AddNotificationMessage(SmartTerminalPlugin.PLUGIN_NAME + ": успішно підключено до терміналу " + (string)obj.@params.vendor + " " + (string)obj.@params.model, SmartTerminalPlugin.PLUGIN_NAME);
             }
         }
+    }
+
+    /// <summary>
+    /// One reply of the terminal to a request; params is kept as the raw JSON object.
+    /// </summary>
+    public class TerminalReply
+    {
+        public bool error;
+        public string errorDescription;
+        public JObject @params;
     }
 }
