@@ -18,7 +18,7 @@ namespace GenericDriverJson
     {
         private static void Main(string[] args)
         {
-            Console.WriteLine("Driver stand-in started with arguments: " + (args.Length == 0 ? "(none)" : string.Join(" ", args)));
+            Console.WriteLine("Driver stand-in " + AppDomain.CurrentDomain.FriendlyName + " started with arguments: " + (args.Length == 0 ? "(none)" : string.Join(" ", args)));
             int at = Array.IndexOf(args, "-wsp");
             int port = at >= 0 && at + 1 < args.Length ? int.Parse(args[at + 1]) : 3000;
 

@@ -71,23 +71,28 @@ namespace Host
                 case "quit":
                     Plugin.Dispose();
                     return false;
-                case "pay" when TryParseSum(sumAndName, out decimal sum):
+                case "pay":
+                    if (!TryParseSum(sumAndName, out decimal sum))
+                        break;
                     var payment = new Payment(Payments.Count + 1, sum, new Named(sumAndName[1]));
                     Payments.Add(payment);
                     Run("Payment " + payment.Number, payment, () => PaymentSystem.Pay(sum, payment.Order, null, Guid.NewGuid(),
                         payment.PointOfSale, cashier, this, this, this, payment));
                     break;
-                case "return" when TryFindPayment(rest, out Payment returned):
-                    Run("Return of payment " + returned.Number, returned, () => PaymentSystem.ReturnPayment(returned.Sum, returned.Order.Id,
-                        Guid.Empty, Guid.NewGuid(), returned.PointOfSale, cashier, this, this, returned));
+                case "return":
+                    if (TryFindPayment(rest, out Payment returned))
+                        Run("Return of payment " + returned.Number, returned, () => PaymentSystem.ReturnPayment(returned.Sum, returned.Order.Id,
+                            Guid.Empty, Guid.NewGuid(), returned.PointOfSale, cashier, this, this, returned));
                     break;
-                case "cancel" when TryFindPayment(rest, out Payment cancelled):
-                    Run("Emergency cancel of payment " + cancelled.Number, cancelled, () => PaymentSystem.EmergencyCancelPayment(cancelled.Sum,
-                        cancelled.Order.Id, Guid.Empty, Guid.NewGuid(), cancelled.PointOfSale, cashier, this, this, cancelled));
+                case "cancel":
+                    if (TryFindPayment(rest, out Payment cancelled))
+                        Run("Emergency cancel of payment " + cancelled.Number, cancelled, () => PaymentSystem.EmergencyCancelPayment(cancelled.Sum,
+                            cancelled.Order.Id, Guid.Empty, Guid.NewGuid(), cancelled.PointOfSale, cashier, this, this, cancelled));
                     break;
-                case "return-without-order" when TryParseSum(sumAndName, out decimal sum):
-                    Run("Return without order", null, () => PaymentSystem.ReturnPaymentWithoutOrder(sum, null, Guid.Empty,
-                        new Named(sumAndName[1]), cashier, this, this));
+                case "return-without-order":
+                    if (TryParseSum(sumAndName, out decimal refund))
+                        Run("Return without order", null, () => PaymentSystem.ReturnPaymentWithoutOrder(refund, null, Guid.Empty,
+                            new Named(sumAndName[1]), cashier, this, this));
                     break;
                 case "menu":
                     if (buttons.TryGetValue(rest, out var press))

@@ -12,7 +12,7 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin.Tests
         {
             using var host = new TestHost();
             host.WaitUntil(() => host.Output.Contains("NOTIFICATION: SmartTerminalPlugin: успішно підключено до терміналу StandIn JSON-T1"), "the connected notification");
-            Assert.Contains("[JSONDriver] Driver stand-in started with arguments: -ip 127.0.0.1 -wsp 3000", host.Output);
+            Assert.Contains("[JSONDriver] Driver stand-in genericDriverJsonETH.exe started with arguments: -ip 127.0.0.1 -wsp 3000", host.Output);
 
             host.Host.Plugin.jsonDriverManager.StopAsync().Wait();
             host.WaitUntil(() => host.Output.Contains("ERROR: SmartTerminalPlugin: зв'язок з терміналом втрачено"), "the lost-link message");
