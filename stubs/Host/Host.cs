@@ -30,8 +30,6 @@ namespace Host
             new Dictionary<string, Action<(IViewManager, IReceiptPrinter)>>();
         private readonly Named cashier = new Named("Cashier");
 
-        /// <summary>The notifications and error messages shown to staff; lock it to read.</summary>
-        public readonly List<string> Messages = new List<string>();
         public readonly List<Payment> Payments = new List<Payment>();
         public IPaymentProcessor PaymentSystem { get; private set; }
         public SmartTerminalPlugin Plugin { get; private set; }
@@ -48,7 +46,7 @@ namespace Host
             var host = new Host(Console.In, Console.Out);
             host.Load();
             host.output.WriteLine(Help);
-            while (host.Execute(Console.In.ReadLine()))
+            while (host.Execute(host.input.ReadLine()))
             {
             }
         }
@@ -137,13 +135,6 @@ namespace Host
             }
         }
 
-        private void Show(string kind, string message)
-        {
-            lock (Messages)
-                Messages.Add(message);
-            output.WriteLine(kind + ": " + message);
-        }
-
         public IDisposable RegisterPaymentSystem(IPaymentProcessor paymentProcessor, bool canProcessRefundsWithoutOrder)
         {
             PaymentSystem = paymentProcessor;
@@ -157,11 +148,11 @@ namespace Host
             return Disposable.Create(() => buttons.Remove(caption));
         }
 
-        public void AddErrorMessage(string message, string source) => Show("ERROR", message);
+        public void AddErrorMessage(string message, string source) => output.WriteLine("ERROR: " + message);
 
-        public void AddErrorMessage(string message, string source, TimeSpan timeout) => Show("ERROR", message);
+        public void AddErrorMessage(string message, string source, TimeSpan timeout) => output.WriteLine("ERROR: " + message);
 
-        public void AddNotificationMessage(string message, string source) => Show("NOTIFICATION", message);
+        public void AddNotificationMessage(string message, string source) => output.WriteLine("NOTIFICATION: " + message);
 
         public void ShowOkPopup(string title, string message) => output.WriteLine("POPUP " + title + ": " + message);
 
