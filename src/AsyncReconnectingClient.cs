@@ -101,8 +101,8 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin
                 dynamic data = JsonConvert.DeserializeObject(e.Message);
 
                 // The error flag is checked first, so an error reply is never treated as a service
-                // message.
-                if ((bool)data.error)
+                // message; a message without the flag is not an error.
+                if ((bool?)data.error == true)
                 {
                     PluginContext.Log.Error(string.Format("Помилка на терміналі: {0}", data.errorDescription));
                 }
@@ -132,7 +132,9 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin
             connectionAttempts++;
             Console.WriteLine($"Attempting reconnect in {_reconnectDelay / 1000} seconds.");
             // The infinite period makes this a one-shot timer; each further failure schedules its
-            // own new attempt.
+            // own new attempt and drops a pending one, so one drop raising both Error and Closed
+            // replaces the socket once.
+            _reconnectTimer?.Dispose();
             _reconnectTimer = new System.Threading.Timer(_ =>
             {
                 Console.WriteLine("Reconnecting...");

@@ -56,13 +56,15 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin
             if (string.IsNullOrEmpty(input)) return string.Empty;
 
             StringBuilder sb = new StringBuilder(input.Length);
-            foreach (char c in input)
+            for (int i = 0; i < input.Length; i++)
             {
-                // Допустимые символы в XML (https://www.w3.org/TR/xml/#charsets)
+                char c = input[i];
+                // Допустимые символы в XML (https://www.w3.org/TR/xml/#charsets); 0x10000-0x10FFFF
+                // stand as surrogate pairs, whose halves are kept only together.
                 if (c == 0x9 || c == 0xA || c == 0xD ||
                     (c >= 0x20 && c <= 0xD7FF) ||
                     (c >= 0xE000 && c <= 0xFFFD) ||
-                    (c >= 0x10000 && c <= 0x10FFFF))
+                    char.IsSurrogatePair(input, i) || (i > 0 && char.IsSurrogatePair(input, i - 1)))
                 {
                     sb.Append(c);
                 }

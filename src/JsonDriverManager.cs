@@ -171,8 +171,9 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin
             }
             finally
             {
-                // Cleared even when the kill fails or times out.
+                // Cleared even when the kill fails or times out; the process handle is released.
                 _isRunning = false;
+                jsonDriverProcess.Dispose();
             }
         }
 

@@ -42,7 +42,7 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin
             // and "eth" gives drivers/genericDriverJsonETH.exe, beside the plugin assembly.
             jsonDriverManager = new JsonDriverManager($"{path}/drivers/" + $"genericDriverJson{Settings.Instance.Mode.ToUpper()}.exe");
 
-            PluginContext.Operations.RegisterPaymentSystem(eftPos, true);
+            subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(eftPos, true));
 
             asyncClient = new AsyncReconnectingClient(this);
 

@@ -59,7 +59,11 @@ namespace GenericDriverJson
             {
                 if ((string)@params["method"] != "identify")
                     return Reply(request, "Unknown service method " + @params["method"]);
-                return Reply(request, null, new JObject { ["msgType"] = "identify", ["vendor"] = "StandIn", ["model"] = "JSON-T1" });
+                // A service message's answer carries no error fields, only its params.
+                JObject identity = Reply(request, null, new JObject { ["msgType"] = "identify", ["vendor"] = "StandIn", ["model"] = "JSON-T1" });
+                identity.Remove("error");
+                identity.Remove("errorDescription");
+                return identity;
             }
 
             switch ((string)request["method"])
@@ -127,7 +131,7 @@ namespace GenericDriverJson
             return new string(digits);
         }
 
-        /// <summary>Every reply carries error and errorDescription, and the request's msgType and method.</summary>
+        /// <summary>A reply with error and errorDescription, and the request's msgType and method.</summary>
         private static JObject Reply(JObject request, string error, JObject @params = null)
         {
             var reply = new JObject

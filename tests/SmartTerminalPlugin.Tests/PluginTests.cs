@@ -122,12 +122,13 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin.Tests
     public class PluginButtonTests
     {
         [Fact]
-        public void Button_shows_its_popup_and_leaves_the_menu_with_the_plugin()
+        public void Button_shows_its_popup_and_leaves_the_menu_with_the_payment_system_when_the_plugin_goes()
         {
             var host = new TestHost();
             Assert.Contains("POPUP Test: Text", host.Execute("menu Test Buttron"));
             host.Dispose();
             Assert.Contains("There is no button \"Test Buttron\" in the plugins menu", host.Execute("menu Test Buttron"));
+            Assert.Null(host.Host.PaymentSystem);
         }
     }
 
