@@ -60,10 +60,11 @@ namespace GenericDriverJson
                 if ((string)@params["method"] != "identify")
                     return Reply(request, "Unknown service method " + @params["method"]);
                 // A service message's answer carries no error fields, only its params.
-                JObject identity = Reply(request, null, new JObject { ["msgType"] = "identify", ["vendor"] = "StandIn", ["model"] = "JSON-T1" });
-                identity.Remove("error");
-                identity.Remove("errorDescription");
-                return identity;
+                return new JObject
+                {
+                    ["params"] = new JObject { ["msgType"] = "identify", ["vendor"] = "StandIn", ["model"] = "JSON-T1" },
+                    ["msgType"] = request["msgType"]
+                };
             }
 
             switch ((string)request["method"])

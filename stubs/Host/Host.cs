@@ -34,10 +34,11 @@ namespace Host
         public IPaymentProcessor PaymentSystem { get; private set; }
         public SmartTerminalPlugin Plugin { get; private set; }
 
+        /// <summary>The plugin writes from several threads, so output must be synchronized, as Console.Out is.</summary>
         public Host(TextReader input, TextWriter output)
         {
             this.input = input;
-            this.output = TextWriter.Synchronized(output);
+            this.output = output;
         }
 
         public static void Main()
