@@ -19,7 +19,6 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin
                     "Receipt text cannot be null or empty.", nameof(receiptText));
 
             var xmlDoc = new XElement("doc");
-            var center = new XElement("center");
             // Each line becomes one left element; splitting on '\n' leaves the '\r' of Windows
             // line endings, which is trimmed per line. Example: "A\r\nB" gives "A" and "B".
             var lines = receiptText.Split('\n');
@@ -37,7 +36,7 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin
         public static XElement JSONPurchaseParamsToXElement(dynamic @params)
         {
 
-            XElement xmlDoc = new XElement("doc",
+            return new XElement("doc",
                 new XElement("left", "Ідентифікатор Еквайра:  " + (string)@params.bankAcquirer),
                 new XElement("left", "ЕПЗ:  " + (string)@params.pan),
                 new XElement("left", "Термінал № " + (string)@params.terminalId),
@@ -45,8 +44,6 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin
                 new XElement("left", "КОД АВТОРИЗАЦІЇ:  " + (string)@params.approvalCode),
                 new XElement("left", "RRN:  " + (string)@params.rrn)
             );
-
-            return xmlDoc;
         }
 
 

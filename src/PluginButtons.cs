@@ -17,7 +17,7 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin
         public PluginButtons(SmartTerminalPlugin plugin)
         {
             this.plugin = plugin;
-            var subscriptions = new CompositeDisposable();
+            subscriptions = new CompositeDisposable();
 
 
             // The handle returned for the menu button is kept in subscriptions; the callback's
@@ -26,8 +26,6 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin
             {
                 x.Item1.ShowOkPopup("Test", "Text");
             }));
-
-            this.subscriptions = subscriptions;
         }
 
         public void Dispose()

@@ -113,9 +113,7 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin
                 {
                     if (plugin.asyncClient.operationalData.error)
                     {
-                        String errorMessage = plugin.asyncClient.operationalData.errorDescription;
-
-                        throw new PaymentActionFailedException(errorMessage);
+                        throw new PaymentActionFailedException(plugin.asyncClient.operationalData.errorDescription);
                     }
                     else
                     {
@@ -149,25 +147,16 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin
 
                         string chequeDataJson = JsonConvert.SerializeObject(plugin.ChequeDataList[order.Id]);
 
-                        string cardNumber = (string)data.CardNumber;
-                        string paymentSystem = (string)data.PaymentSystem;
-                        string acquirerId = (string)data.AcquirerId;
-                        string authorizationCode = (string)data.AuthorizationCode;
-                        string rrn = (string)data.Rrn;
-                        string operationName = (string)data.OperationName;
-                        string paymentAmount = (string)data.PaymentAmount;
-                        string commissionAmount = (string)data.CommissionAmount;
-
                         string cardPaymentItemAdditionalDataJson = JsonConvert.SerializeObject(new
                         {
-                            CardNumber = cardNumber,
-                            PaymentSystem = paymentSystem,
-                            AcquirerId = acquirerId,
-                            AuthorizationCode = authorizationCode,
-                            Rrn = rrn,
-                            OperationName = operationName,
-                            PaymentAmount = paymentAmount,
-                            CommissionAmount = commissionAmount,
+                            CardNumber = (string)data.CardNumber,
+                            PaymentSystem = (string)data.PaymentSystem,
+                            AcquirerId = (string)data.AcquirerId,
+                            AuthorizationCode = (string)data.AuthorizationCode,
+                            Rrn = (string)data.Rrn,
+                            OperationName = (string)data.OperationName,
+                            PaymentAmount = (string)data.PaymentAmount,
+                            CommissionAmount = (string)data.CommissionAmount,
                             ChequeData = chequeDataJson
                         });
 
@@ -272,9 +261,7 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin
                 {
                     if (plugin.asyncClient.operationalData.error)
                     {
-                        String errorMessage = plugin.asyncClient.operationalData.errorDescription;
-
-                        throw new PaymentActionFailedException(errorMessage);
+                        throw new PaymentActionFailedException(plugin.asyncClient.operationalData.errorDescription);
                     }
                     else
                     {
