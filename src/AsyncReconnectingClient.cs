@@ -36,7 +36,6 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin
             _ws.Closed += OnClosed;
             _ws.Error += OnError;
             _ws.MessageReceived += OnMessageReceived;
-            return;
         }
 
         private void OnOpened(object sender, EventArgs e)

@@ -18,8 +18,7 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin
 
         private List<string> MerchantList { get; }
 
-        private Dictionary<string, string> MerchantDictionary { get; } =
-            new();
+        private Dictionary<string, string> MerchantDictionary { get; }
 
         public string Mode { get; }
 

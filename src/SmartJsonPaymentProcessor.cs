@@ -306,7 +306,7 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin
             int length = 12;
 
             // вводим и проверяем
-            rrn = viewManager.ShowKeyboard(string.Format("Введите RRN транзакции, по которой следует произвести возврат"), "", true, length, false, false);
+            rrn = viewManager.ShowKeyboard("Введите RRN транзакции, по которой следует произвести возврат", "", true, length, false, false);
             // Empty input counts as the cashier cancelling the return.
             if (String.IsNullOrEmpty(rrn))
             {
@@ -316,7 +316,7 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin
 
             // Any length other than 12 is rejected with a one-minute error message. When false is
             // returned, rrn still holds the entered text.
-            if (rrn.ToString().Length != length)
+            if (rrn.Length != length)
             {
                 PluginContext.Operations.AddErrorMessage(string.Format("RRN должен состоять из {0} цифр", length), "Privat bank", TimeSpan.FromMinutes(1));
                 PluginContext.Log.Info(string.Format("Не удалось произвести возврат. RRN должен состоять из {0} цифр", length));

@@ -40,7 +40,7 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin
             string path = GetPluginDirectory();
             // The executable is picked by mode, e.g. "usb" gives drivers/genericDriverJsonUSB.exe
             // and "eth" gives drivers/genericDriverJsonETH.exe, beside the plugin assembly.
-            jsonDriverManager = new JsonDriverManager($"{path}/drivers/" + $"genericDriverJson{Settings.Instance.Mode.ToUpper()}.exe");
+            jsonDriverManager = new JsonDriverManager($"{path}/drivers/genericDriverJson{Settings.Instance.Mode.ToUpper()}.exe");
 
             subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(eftPos, true));
 
