@@ -230,7 +230,7 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin
             }
 
 
-            var purchase = new
+            var serviceRefund = new
             {
                 method = "ServiceRefund",
                 step = 0,
@@ -246,7 +246,7 @@ namespace RenviNo.SyrvePOS.SmartTerminalPlugin
             // Same ordering as in Pay: clear first, then send, so a stale answer is not read as
             // this refund's result.
             plugin.asyncClient.ClearOperationalData();
-            plugin.asyncClient.SendObject(purchase);
+            plugin.asyncClient.SendObject(serviceRefund);
 
             // Like the purchase loop, this waits without a timeout until a disconnect, an error or
             // a response.
